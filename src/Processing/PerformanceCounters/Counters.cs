@@ -45,10 +45,10 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.PerformanceC
 
     private readonly Stopwatch stopwatch;
 
-    public OperationStopwatch(AverageCounter counter, long precision)
+    public OperationStopwatch(AverageCounter counter, long lowWatermarkMs)
     {
       this.counter = counter;
-      this.precision = precision;
+      this.precision = lowWatermarkMs;
 
       if (counter != null)
       {

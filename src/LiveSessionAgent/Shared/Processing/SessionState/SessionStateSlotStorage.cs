@@ -2,7 +2,6 @@ using System.Web.SessionState;
 using Sitecore.Configuration;
 using Sitecore.Diagnostics;
 using Sitecore.EngagementAutomation.LiveSessionAgent.Processing.Data;
-using Sitecore.StringExtensions;
 
 namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
 {
