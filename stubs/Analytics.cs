@@ -223,7 +223,7 @@ namespace Sitecore.Analytics.Core
 
         public void Initialize()
         {
-            this.timer = new Timer(state => this.Agent.Execute(), null, TimeSpan.Zero, this.Interval);
+            this.timer = new Timer(state => this.Agent.Execute(), null, this.Interval, this.Interval);
         }
 
         public void Stop(bool immediate)

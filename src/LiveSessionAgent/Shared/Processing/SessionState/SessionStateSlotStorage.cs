@@ -31,6 +31,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
       {
         result = new QueueSlot();
         SaveAndReleaseItem(id, result);
+        result = LockAndLoadItem(id);
       }
 
       return result;
