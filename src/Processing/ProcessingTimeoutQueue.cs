@@ -41,7 +41,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing
 
         public virtual IEnumerable<QueueItem> GetExpiredItems(DateTime cutOffDateTime, TimeSpan maxDuration, CancellationToken? cancellationToken)
         {
-            using (new OperationStopwatch(Counters.QueueGetItemsForProcessing, lowWatermarkMs: 1000)) //1 second
+            using (new OperationStopwatch(Counters.QueueGetItemsForProcessing, precision: 1000)) //milliseconds
             {
                 var maxDurationPerSlot = TimeSpan.FromMilliseconds(maxDuration.TotalMilliseconds / this.slotAllocationStrategy.NumberOfSlots);
 
@@ -80,7 +80,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing
 
         public override bool Remove(Guid contactSessionId)
         {
-            using (new OperationStopwatch(Counters.QueueItemsRemove, lowWatermarkMs: 1000)) //1 second
+            using (new OperationStopwatch(Counters.QueueItemsRemove, precision: 1000)) //milliseconds
             {
                 var slotId = this.slotAllocationStrategy.GetSlotId(contactSessionId);
 
@@ -107,7 +107,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing
         {
             Assert.ArgumentNotNull(item, nameof(item));
 
-            using (new OperationStopwatch(Counters.QueueItemsUpsert, lowWatermarkMs: 1000)) //1 second
+            using (new OperationStopwatch(Counters.QueueItemsUpsert, precision: 1000)) //milliseconds
             {
                 var slotId = this.slotAllocationStrategy.GetSlotId(item.ContactSessionId);
 

@@ -45,10 +45,10 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.PerformanceC
 
     private readonly Stopwatch stopwatch;
 
-    public OperationStopwatch(AverageCounter counter, long lowWatermarkMs)
+    public OperationStopwatch(AverageCounter counter, long precision)
     {
       this.counter = counter;
-      this.precision = lowWatermarkMs;
+      this.precision = precision;
 
       if (counter != null)
       {
