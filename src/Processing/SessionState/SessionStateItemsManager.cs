@@ -26,10 +26,10 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
       this.configuration = configuration;
     }
 
-    public TValue LockAndLoadItem(TKey ItemId)
+    public TValue LockAndLoadItem(TKey itemId)
     {
       object lockId;
-      string stringId = ItemId.ToString();
+      string stringId = itemId.ToString();
       SessionStateStoreData itemData = null;
 
       do
@@ -49,7 +49,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
             Log.SingleWarn(
               "Overriding expired item session lock. This typically means the previous request for the item did not release session state properly or is taking too long to execute.", GetType());
 
-            Log.Warn("Overriding expired item session lock for item id: " + ItemId, GetType());
+            Log.Warn("Overriding expired item session lock for item id: " + itemId, GetType());
 
             provider.ReleaseItemExclusive(HttpContext, stringId, lockId);
           }
@@ -61,9 +61,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
       }
       while (itemData == null);
 
-      var result = itemData.Items[StorageKey] as TValue;
-
-      return result;
+      return itemData.Items[StorageKey] as TValue;
     }
 
     private HttpContext HttpContext
@@ -106,13 +104,10 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
     {
       Assert.ArgumentNotNull(item, "item");
 
-      bool newItem = true;
-      object lockItem = null;
-
       var newItemData = provider.CreateNewStoreData(HttpContext, configuration.Timeout);
       newItemData.Items[StorageKey] = item;
 
-      provider.SetAndReleaseItemExclusive(HttpContext, id.ToString(), newItemData, lockItem, newItem);
+      provider.SetAndReleaseItemExclusive(HttpContext, id.ToString(), newItemData, lockId: null, newItem: true);
     }
 
 
@@ -140,7 +135,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent.Processing.SessionState
       {
         try
         {
-          provider.RemoveItem(HttpContext, itemId.ToString(), lockId, data);
+          provider.RemoveItem(HttpContext, strItemId, lockId, data);
         }
         catch (Exception exception)
         {
