@@ -185,7 +185,7 @@ namespace Sitecore.EngagementAutomation.LiveSessionAgent
                         AutomationUpdater.BackgroundProcess(state);
 
                         //need to set new wake up time for recurring wake up
-                        if (beforeId == state.StateId && state?.WakeUpDateTime <= DateTime.UtcNow)
+                        if (beforeId == state.StateId && state.WakeUpDateTime <= DateTime.UtcNow)
                         {
                             state.UpdateWakeupDateTime();
                         }
